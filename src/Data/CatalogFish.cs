@@ -52,7 +52,7 @@ public sealed class CatalogFish
     /// <summary>
     /// Each predator is an item id and the count that must be caught first.
     /// </summary>
-    public required IReadOnlyList<(uint Item, int Amount)> Predators { get; init; }
+    public required IReadOnlyList<(uint ItemId, int Count)> Predators { get; init; }
 
     public required bool Snagging { get; init; }
     public required bool FishEyes { get; init; }

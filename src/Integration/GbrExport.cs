@@ -58,7 +58,7 @@ public static class GbrExport
     /// Creates an AutoGather list (visible in GBR's auto-gather window) containing the
     /// given fish. Returns (added, skippedUnknownToGbr), or null on failure.
     /// </summary>
-    public static (int added, int skipped)? Export(IReadOnlyList<(uint ItemId, string Name)> fish, string listName)
+    public static (int Added, int Skipped)? Export(IReadOnlyList<(uint ItemId, string Name)> fish, string listName)
     {
         try
         {
