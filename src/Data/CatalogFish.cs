@@ -60,6 +60,9 @@ public sealed class CatalogFish
     /// <summary>Ocean Fishing catch.</summary>
     public bool Ocean { get; init; }
 
+    /// <summary>Known only from the guide (fishInfo.json), so its conditions and baits are not recorded here.</summary>
+    public bool GuideOnly { get; init; }
+
     /// <summary>First digit of the patch (4.3 → 4, 6.55 → 6).</summary>
     public int Expansion => (int)System.Math.Floor(Patch);
 

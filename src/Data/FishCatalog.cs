@@ -403,6 +403,7 @@ public sealed class FishCatalog
                 Snagging = false,
                 FishEyes = false,
                 Ocean = flags.Ocean,
+                GuideOnly = true,
             });
             guideAdded++;
         }
