@@ -255,6 +255,7 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
             ManagedStringArray[index] = StringArray[index] = copy;
         }
 
+        /// <summary>The span lives only for this call, so its text is always copied.</summary>
         public void SetValue(int index, ReadOnlySpan<byte> value, bool readBeforeWrite, bool managed, bool silent)
         {
             var terminated = new byte[value.Length + 1];
