@@ -2,13 +2,7 @@ namespace CarbunclePartner.Tests;
 
 public class DataUpdaterTests
 {
-    private static HostRun StartWithDataUrl(string url)
-    {
-        var config = Directory.CreateTempSubdirectory("carpart").FullName;
-        File.WriteAllText(Path.Combine(config, "CarbunclePartner.json"),
-            $$"""{"$type":"CarbunclePartner.Configuration, CarbunclePartner","DataBaseUrl":"{{url}}"}""");
-        return new HostRun(config);
-    }
+    private static HostRun StartWithDataUrl(string url) => new(HostRun.NewConfig($"\"DataBaseUrl\":\"{url}\""));
 
     private static string UpdateAndWait(HostRun run)
     {

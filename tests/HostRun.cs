@@ -13,13 +13,23 @@ internal sealed class HostRun : IDisposable
 
     public HostRun(string? config = null)
     {
-        Config = config ?? Directory.CreateTempSubdirectory("carpart").FullName;
+        Config = config ?? NewConfig();
         Host = new GameHost(Config, output);
     }
 
     public string Config { get; }
     public GameHost Host { get; }
     public string PluginDir => Path.Combine(Config, "CarbunclePartner");
+
+    /// <summary>A fresh config folder; with settings (JSON properties), the plug-in's settings file holds them.</summary>
+    public static string NewConfig(string? settings = null)
+    {
+        var config = Directory.CreateTempSubdirectory("carpart").FullName;
+        if (settings != null)
+            File.WriteAllText(Path.Combine(config, "CarbunclePartner.json"),
+                $$"""{"$type":"CarbunclePartner.Configuration, CarbunclePartner",{{settings}}}""");
+        return config;
+    }
 
     /// <summary>Runs the commands and returns what they printed.</summary>
     public string Run(params string[] commands)

@@ -23,7 +23,7 @@ public class MainWindowTests
     [Fact]
     public void UnparsableCachedDataLeavesTheWindowSayingTheCatalogFailed()
     {
-        var config = Directory.CreateTempSubdirectory("carpart").FullName;
+        var config = HostRun.NewConfig();
         var cache = Directory.CreateDirectory(Path.Combine(config, "CarbunclePartner", "datacache")).FullName;
         File.WriteAllText(Path.Combine(cache, "schema.txt"), "2");
         File.WriteAllText(Path.Combine(cache, "fishData.json"), "{ not json");
@@ -38,7 +38,7 @@ public class MainWindowTests
     [Fact]
     public void FiltersNarrowTheRowsAndAreKeptForTheNextStart()
     {
-        var config = Directory.CreateTempSubdirectory("carpart").FullName;
+        var config = HostRun.NewConfig();
         using (var run = new HostRun(config))
         {
             run.Run("caught 40003", "/carpart");

@@ -35,10 +35,7 @@ public class FishingLogTooltipTests
     [Fact]
     public void DisabledLeavesTheGamesText()
     {
-        var config = Directory.CreateTempSubdirectory("carpart").FullName;
-        File.WriteAllText(Path.Combine(config, "CarbunclePartner.json"),
-            """{"$type":"CarbunclePartner.Configuration, CarbunclePartner","FishingLogTooltipEnabled":false,"BaitTooltipEnabled":false}""");
-        using var run = new HostRun(config);
+        using var run = new HostRun(HostRun.NewConfig("\"FishingLogTooltipEnabled\":false,\"BaitTooltipEnabled\":false"));
 
         Assert.Contains("slot 0: Not yet caught.\nRequired Knowledge: None\nslot 1:", run.Run("fishinglog 500 1"));
         Assert.Contains("tooltip line: none", run.Run("hover 30001"));
