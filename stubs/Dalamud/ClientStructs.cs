@@ -33,8 +33,6 @@ namespace FFXIVClientStructs.FFXIV.Client.System.String
     public unsafe struct Utf8String
     {
         public byte* StringPtr;
-        public long BufSize;
-        public long BufUsed;
         public long StringLength;
 
         /// <summary>Copies the bytes into a buffer of its own, null terminated.</summary>
@@ -44,14 +42,13 @@ namespace FFXIVClientStructs.FFXIV.Client.System.String
             StringPtr = (byte*)NativeMemory.AllocZeroed((nuint)value.Length + 1);
             value.CopyTo(new Span<byte>(StringPtr, value.Length));
             StringLength = value.Length;
-            BufSize = BufUsed = value.Length + 1;
         }
 
         public void Dtor()
         {
             if (StringPtr != null) NativeMemory.Free(StringPtr);
             StringPtr = null;
-            StringLength = BufSize = BufUsed = 0;
+            StringLength = 0;
         }
 
         public override string ToString() => StringPtr == null ? string.Empty : Encoding.UTF8.GetString(StringPtr, (int)StringLength);

@@ -118,7 +118,6 @@ namespace Dalamud.Plugin.Services
     {
         void Information(string messageTemplate, params object[] values);
         void Warning(string messageTemplate, params object[] values);
-        void Error(string messageTemplate, params object[] values);
         void Error(Exception? exception, string messageTemplate, params object[] values);
     }
 
@@ -130,7 +129,6 @@ namespace Dalamud.Plugin.Services
 
     public interface IDataManager
     {
-        ExcelModule Excel { get; }
         ExcelSheet<T> GetExcelSheet<T>() where T : class, IExcelRow;
     }
 
@@ -184,7 +182,6 @@ namespace Dalamud.Game.Addon.Lifecycle.AddonArgTypes
 {
     public abstract class AddonArgs
     {
-        public string AddonName { get; init; } = string.Empty;
         public AtkUnitBasePtr Addon { get; init; }
     }
 
@@ -197,7 +194,6 @@ namespace Dalamud.StandIn
     {
         public void Information(string messageTemplate, params object[] values) => output.WriteLine($"[log] {messageTemplate}");
         public void Warning(string messageTemplate, params object[] values) => output.WriteLine($"[log warning] {messageTemplate}");
-        public void Error(string messageTemplate, params object[] values) => output.WriteLine($"[log error] {messageTemplate}");
         public void Error(Exception? exception, string messageTemplate, params object[] values)
             => output.WriteLine($"[log error] {messageTemplate}: {exception?.GetType().Name}: {exception?.Message}");
     }
@@ -227,7 +223,7 @@ namespace Dalamud.StandIn
         /// <summary>The game's side: calls every listener of this event and addon.</summary>
         public void Fire(AddonEvent eventType, string addonName, nint addon)
         {
-            var args = new AddonRequestedUpdateArgs { AddonName = addonName, Addon = new AtkUnitBasePtr(addon) };
+            var args = new AddonRequestedUpdateArgs { Addon = new AtkUnitBasePtr(addon) };
             foreach (var listener in listeners.Where(l => l.Type == eventType && l.Addon == addonName).ToList())
                 listener.Handler(eventType, args);
         }
