@@ -292,10 +292,10 @@ public sealed class MainWindow : Window, IDisposable
         // Freezing one row keeps the header row visible while the table scrolls.
         ImGui.TableSetupScrollFreeze(0, 1);
         ImGui.TableSetupColumn("Fish", ImGuiTableColumnFlags.DefaultSort, 0.5f);
-        ImGui.TableSetupColumn("Patch", ImGuiTableColumnFlags.WidthStretch, 50);
+        ImGui.TableSetupColumn("Patch", ImGuiTableColumnFlags.WidthFixed, 50);
         ImGui.TableSetupColumn("Type", ImGuiTableColumnFlags.DefaultSort, 0.3f);
-        ImGui.TableSetupColumn("Caught", ImGuiTableColumnFlags.WidthStretch, 70);
-        ImGui.TableSetupColumn("AH Preset", ImGuiTableColumnFlags.WidthStretch, 90);
+        ImGui.TableSetupColumn("Caught", ImGuiTableColumnFlags.WidthFixed, 70);
+        ImGui.TableSetupColumn("AH Preset", ImGuiTableColumnFlags.WidthFixed, 90);
         ImGui.TableHeadersRow();
 
         foreach (var (fish, isCaught) in rows)

@@ -18,7 +18,7 @@ namespace Dalamud.Bindings.ImGui
     }
 
     [Flags]
-    public enum ImGuiTableColumnFlags { None = 0, DefaultSort = 1 << 1, WidthStretch = 1 << 3 }
+    public enum ImGuiTableColumnFlags { None = 0, DefaultSort = 1 << 1, WidthFixed = 1 << 4 }
 
     [Flags]
     public enum ImGuiHoveredFlags { None = 0, AllowWhenBlockedByActiveItem = 1 << 7 }
