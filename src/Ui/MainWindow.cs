@@ -372,7 +372,7 @@ public sealed class MainWindow : Window, IDisposable
 
         // This flag makes the tooltip still appear over the disabled button, so users can see why
         // it is greyed out.
-        if (ImGui.IsItemHovered(ImGuiHoveredFlags.AllowWhenBlockedByActiveItem))
+        if (ImGui.IsItemHovered(ImGuiHoveredFlags.AllowWhenDisabled))
         {
             ImGui.SetTooltip(gbrAvailable
                 ? $"Adds the {uncaught.Count} uncaught fish currently shown to a new\nGatherBuddyReborn auto-gather list, 1 of each."

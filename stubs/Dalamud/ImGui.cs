@@ -21,7 +21,7 @@ namespace Dalamud.Bindings.ImGui
     public enum ImGuiTableColumnFlags { None = 0, DefaultSort = 1 << 1, WidthFixed = 1 << 4 }
 
     [Flags]
-    public enum ImGuiHoveredFlags { None = 0, AllowWhenBlockedByActiveItem = 1 << 7 }
+    public enum ImGuiHoveredFlags { None = 0, AllowWhenDisabled = 1 << 10 }
 
     public static class ImGui
     {
