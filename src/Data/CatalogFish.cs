@@ -10,7 +10,7 @@ public sealed class CatalogFish
 {
     public required uint ItemId { get; init; }
 
-    /// <summary>FishParameter row id (rod fish) or SpearFishParameter row id (spearfish).</summary>
+    /// <summary>FishParameter row id (rod fish) or SpearfishingItem row id (spearfish).</summary>
     public required uint FishParamId { get; init; }
 
     public required bool IsSpearfish { get; init; }

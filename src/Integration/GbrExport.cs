@@ -97,10 +97,10 @@ public static class GbrExport
                 var found = (bool)tryGetValue.Invoke(fishes, args)!;
                 // A found entry with a null value is treated the same as a miss and goes to the
                 // skipped list.
-                if (found && args[1] is { } guData)
+                if (found && args[1] is { } gbrFish)
                 {
                     // Each fish is added with a quantity of 1.
-                    listAdd.Invoke(newList, new object[] { guData, (uint)1 });
+                    listAdd.Invoke(newList, new object[] { gbrFish, (uint)1 });
                     added++;
                 }
                 else

@@ -107,12 +107,12 @@ public sealed class BaitTooltip : IDisposable {
 
             node->ToggleVisibility(false);
 
-            var newSeparator = itemTooltip->GetNodeById(2);
-            if (newSeparator == null) return;
+            var separator = itemTooltip->GetNodeById(2);
+            if (separator == null) return;
             itemTooltip->WindowNode->AtkResNode.SetHeight((ushort)(itemTooltip->WindowNode->AtkResNode.Height - node->Height - 4));
             itemTooltip->WindowNode->Component->UldManager.RootNode->SetHeight(itemTooltip->WindowNode->AtkResNode.Height);
             itemTooltip->WindowNode->Component->UldManager.RootNode->PrevSiblingNode->SetHeight(itemTooltip->WindowNode->AtkResNode.Height);
-            newSeparator->SetYFloat(newSeparator->Y - node->Height - 4);
+            separator->SetYFloat(separator->Y - node->Height - 4);
             return;
         }
     }

@@ -135,7 +135,7 @@ public sealed partial class FishingLogTooltip : IDisposable
         // No catalog entry: guide flags while uncaught, otherwise the name in front of the game's own text.
         if (fish == null)
         {
-            var appendCaption = new SeString(
+            var caption = new SeString(
                 new UIForegroundPayload(506),
                 new TextPayload(header),
                 new UIForegroundPayload(0));
@@ -143,21 +143,21 @@ public sealed partial class FishingLogTooltip : IDisposable
             // Uncaught guide fish only get "???" for each restriction that is set, so the
             // conditions stay hidden until caught.
             if(!isCaught && plugin.Catalog.GuideInfo.TryGetValue(itemId, out var flags)) {
-                appendCaption.Payloads.Add(new TextPayload(
+                caption.Payloads.Add(new TextPayload(
                     $"\nWeather Restrictions: {(flags.Weather == 0 ? "None" : "???")}" +
                     $"\nTime Restrictions: {(flags.Time == 0 ? "None" : "???")}" +
                     $"\nSpecial Conditions: {(flags.Special == 0 ? "None" : "???")}"));
                 
-                AppendBaitLine(appendCaption, BaitText(null!, itemId, itemSheet));
+                AppendBaitLine(caption, BaitText(null!, itemId, itemSheet));
                 
                 // The game's "Required Knowledge" line is carried over because the caption
                 // replaces the whole tooltip text.
                 var requiredKnowledgeLine = current?.TextValue.Split('\n')
                     .FirstOrDefault(l => l.StartsWith("Required Knowledge", StringComparison.Ordinal));
                 if (requiredKnowledgeLine != null)
-                    appendCaption.Payloads.Add(new TextPayload($"\n{requiredKnowledgeLine}"));
+                    caption.Payloads.Add(new TextPayload($"\n{requiredKnowledgeLine}"));
                 
-                return appendCaption;
+                return caption;
             }
             replacement = false;
             // Current text already holds the header, so it was prepended on an earlier refresh;
@@ -165,7 +165,7 @@ public sealed partial class FishingLogTooltip : IDisposable
             if (current != null && current.TextValue.Contains(header)) return null!;
             
             var combined = new SeString();
-            combined.Payloads.AddRange(appendCaption.Payloads);
+            combined.Payloads.AddRange(caption.Payloads);
             if (current != null && current.TextValue.Length > 0)
             {
                 combined.Payloads.Add(new TextPayload("\n"));
@@ -239,10 +239,10 @@ public sealed partial class FishingLogTooltip : IDisposable
 
             // BestCatchPath is taken to begin with the primary baits; whatever follows them is the
             // mooch sequence.
-            var halves = f.BestCatchPath.Skip(f.PrimaryBaits.Count).ToList();
-            if (halves.Count <= 0) return baits;
+            var moochPath = f.BestCatchPath.Skip(f.PrimaryBaits.Count).ToList();
+            if (moochPath.Count <= 0) return baits;
 
-            return baits + " then mooch " + string.Join(" > ", halves.Select(name));
+            return baits + " then mooch " + string.Join(" > ", moochPath.Select(name));
         }
 
         return null;
