@@ -39,17 +39,17 @@ public static unsafe partial class FishingLogDump
     {
         switch (v->Type)
         {
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.Int:
+            case AtkValueType.Int:
                 return $"Int {v->Int}";
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.UInt:
+            case AtkValueType.UInt:
                 return $"UInt {v->UInt}";
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.Bool:
+            case AtkValueType.Bool:
                 return $"Bool {v->Bool}";
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.Float:
+            case AtkValueType.Float:
                 return $"Float {v->Float}";
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.String:
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.ManagedString:
-            case FFXIVClientStructs.FFXIV.Component.GUI.AtkValueType.String8:
+            case AtkValueType.String:
+            case AtkValueType.ManagedString:
+            case AtkValueType.String8:
                 try
                 {
                     // All three string kinds are read as a null-terminated SeString from the same

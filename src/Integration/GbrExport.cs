@@ -100,7 +100,7 @@ public static class GbrExport
                 if (found && args[1] is { } gbrFish)
                 {
                     // Each fish is added with a quantity of 1.
-                    listAdd.Invoke(newList, new object[] { gbrFish, (uint)1 });
+                    listAdd.Invoke(newList, new object[] { gbrFish, 1u });
                     added++;
                 }
                 else

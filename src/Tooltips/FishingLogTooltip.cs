@@ -116,7 +116,7 @@ public sealed partial class FishingLogTooltip : IDisposable
     /// already begins with our caption; replacement tells the caller whether to overwrite or
     /// prepend.
     /// </summary>
-    private SeString BuildTooltip(CatalogFish? fish, uint itemId,
+    private SeString? BuildTooltip(CatalogFish? fish, uint itemId,
         ExcelSheet<Item> itemSheet, SeString? current, bool isCaught,
         out string marker, out bool replacement)
     {
@@ -130,7 +130,7 @@ public sealed partial class FishingLogTooltip : IDisposable
         // The header doubles as the marker that shows a tooltip was already rewritten.
         marker = header;
         replacement = true;
-        if (header.Length == 0) return null!;
+        if (header.Length == 0) return null;
 
         // No catalog entry: guide flags while uncaught, otherwise the name in front of the game's own text.
         if (fish == null)
@@ -148,7 +148,7 @@ public sealed partial class FishingLogTooltip : IDisposable
                     $"\nTime Restrictions: {(flags.Time == 0 ? "None" : "???")}" +
                     $"\nSpecial Conditions: {(flags.Special == 0 ? "None" : "???")}"));
                 
-                AppendBaitLine(caption, BaitText(null!, itemId, itemSheet));
+                AppendBaitLine(caption, BaitText(null, itemId, itemSheet));
                 
                 // The game's "Required Knowledge" line is carried over because the caption
                 // replaces the whole tooltip text.
@@ -162,7 +162,7 @@ public sealed partial class FishingLogTooltip : IDisposable
             replacement = false;
             // Current text already holds the header, so it was prepended on an earlier refresh;
             // returning null avoids stacking it again.
-            if (current != null && current.TextValue.Contains(header)) return null!;
+            if (current != null && current.TextValue.Contains(header)) return null;
             
             var combined = new SeString();
             combined.Payloads.AddRange(caption.Payloads);
@@ -172,7 +172,7 @@ public sealed partial class FishingLogTooltip : IDisposable
                 combined.Payloads.AddRange(current.Payloads);
             }
             
-            AppendBaitLine(combined, BaitText(null!, itemId, itemSheet));
+            AppendBaitLine(combined, BaitText(null, itemId, itemSheet));
             
             return combined;
         }
