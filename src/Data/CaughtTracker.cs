@@ -10,9 +10,9 @@ public sealed class CaughtTracker
 {
     // PlayerState stores one bit per FishParameter row for caught fish (1516 rows) and a
     // separate 304-bit field for spearfish.
-    const uint RodBitCount = 1516;
-    const uint SpearIdOffset = 20_000;
-    const long SpearBitCount = 304;
+    internal const uint RodBitCount = 1516;
+    internal const uint SpearIdOffset = 20_000;
+    internal const long SpearBitCount = 304;
 
     /// <summary>
     /// True when the player has caught this fish. Only fish known to the log (InLog) can

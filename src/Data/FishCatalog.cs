@@ -413,8 +413,8 @@ public sealed class FishCatalog
         var spear = fishes.Where(f => f.IsSpearfish).ToList();
         // Counts in-log rod fish whose FishParameter row id is 1516 or more, and in-log spear fish
         // whose row id falls outside 20000 to 20303; these are logged, not removed.
-        var oorRod = rod.Where(f => f.InLog && f.FishParamId >= 1516).ToList();
-        var oorSpear = spear.Where(f => f.InLog && !(f.FishParamId >= 20000 && f.FishParamId < 20304)).ToList();
+        var oorRod = rod.Where(f => f.InLog && f.FishParamId >= CaughtTracker.RodBitCount).ToList();
+        var oorSpear = spear.Where(f => f.InLog && !(f.FishParamId >= CaughtTracker.SpearIdOffset && f.FishParamId < CaughtTracker.SpearIdOffset + CaughtTracker.SpearBitCount)).ToList();
         Service.Log.Information(
             $"Fish catalog: {fishes.Count} loaded ({rod.Count} rod, {spear.Count} spear), {skipped} skipped. "
             + $"In-log out-of-range: rod={oorRod.Count}, spear={oorSpear.Count}.");
